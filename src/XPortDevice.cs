@@ -498,14 +498,13 @@ namespace West.IO.Devices.XPort
         }
 
         /// <summary>
-        /// Returns the default hash code of this object
+        /// Returns a hash code of fields that Equals compares, so equal devices hash equal
         /// </summary>
         /// <returns>Returns an int for hash code</returns>
         public override int GetHashCode()
         {
-            // Hashes by reference even though Equals compares contents, so two devices that are
-            // equal can still hash differently in a dictionary or set.
-            return base.GetHashCode(); 
+            // The name, the last two MAC bytes and the network address, all compared by Equals.
+            return HashCode.Combine(DeviceName, MACAddress.MACByte5, MACAddress.MACByte6, NetworkIPAddress); 
         }
 
         #region ICloneable Members
