@@ -60,7 +60,7 @@ namespace West.IO.Devices.XPort
         
         private static volatile bool _isBusy;
         /// <summary>
-        /// Unlike the scanner, _isBusy is set before the thread starts, so a second call is refused
+        /// As in the scanner, _isBusy is set before the thread starts, so a second call is refused
         /// at once.
         /// </summary>
         public static bool IsBusy

@@ -21,8 +21,8 @@ namespace West.IO.Devices.XPort
         private static Socket _udpSocket;
         private static Thread _receiveThread;
         /// <summary>
-        /// Shared across scans and returned by reference from NetworkScan, so a later scan clears
-        /// the list a caller already holds.
+        /// Shared across scans; NetworkScan returns a copy, so a later scan leaves the caller's list
+        /// alone.
         /// </summary>
         private static List<XPortDevice> _deviceList = new List<XPortDevice>();
         /// <summary>
@@ -35,6 +35,7 @@ namespace West.IO.Devices.XPort
         /// no reply, not this many milliseconds in total.
         /// </summary>
         private static int _scanTimeout = 1000;
+        private static IPAddress _broadcastAddress = IPAddress.Broadcast;
         #endregion
 
         /// <summary>
@@ -78,6 +79,15 @@ namespace West.IO.Devices.XPort
         }
 
         /// <summary>
+        /// This property specifies the address the query is sent to.  The default value is IPAddress.Broadcast.
+        /// </summary>
+        public static IPAddress BroadcastAddress
+        {
+            get { return _broadcastAddress; }
+            set { _broadcastAddress = value; }
+        }
+
+        /// <summary>
         /// Sends out a UDP broadcast query in order to detect XPort devices on the network.  This routine waits 
         /// until all XPort devices have finished responding before returning.  Use the Synchronous version of this
         /// function if the remainder of the current program flow requires the response data.  Use the Asynchrounous 
@@ -95,16 +105,14 @@ namespace West.IO.Devices.XPort
             // Give the operation time to start up asynchronously
             Thread.Sleep(50);
 
-            // _isBusy is only set once the receive thread starts running, which is what the 50 ms
-            // sleep above allows for; if the thread starts later than that, this loop can exit at
-            // once with an empty list.
+            // _isBusy is set before the receive thread starts, so this loop waits for it to end.
             while (IsBusy)
             {
                 Thread.Sleep(10);
             }
 
-            // The same shared list object that the next scan will clear and refill.
-            return _deviceList;
+            // A copy, since the next scan clears and refills the shared list.
+            return new List<XPortDevice>(_deviceList);
         }
 
         /// <summary>
@@ -115,8 +123,7 @@ namespace West.IO.Devices.XPort
         /// </summary>
         public static void NetworkScanAsync()
         {
-            // Only the receive thread sets _isBusy, so two calls in quick succession can both get
-            // past this check.
+            // _isBusy is set before the receive thread starts, so a second call is refused at once.
             if (_isBusy)
             {
                 throw new InvalidOperationException("Scan already in progress");
@@ -133,8 +140,9 @@ namespace West.IO.Devices.XPort
             _udpSocket.ReceiveTimeout = _scanTimeout;
 
             // Send to all hosts on this subnet
-            _udpSocket.SendTo(message, new IPEndPoint(IPAddress.Broadcast, UDP_PORT));
+            _udpSocket.SendTo(message, new IPEndPoint(_broadcastAddress, UDP_PORT));
 
+            _isBusy = true;
             // Spawn a thread in order to handle replies
             _receiveThread = new Thread(new ThreadStart(ReceiveUdpData));
             // From here the thread owns _udpSocket and closes it when the loop ends.
