@@ -130,11 +130,13 @@ namespace West.IO.Devices.XPort
         /// written to.</param>
         public static void ConnectAndWriteAsync(XPortDevice device)
         {
-            // _isBusy is set by the worker, so two quick calls can both pass this check.
+            // _isBusy is set before the worker starts, so a second call is refused at once.
             if (_isBusy)
             {
                 throw new InvalidOperationException("TCP Operation already in progress");
             }
+
+            _isBusy = true;
 
             // Start the write operation in a separate thread, passing in the necessary device object
             _receiveThread = new Thread(new ParameterizedThreadStart(ConnectAndWrite));
@@ -190,6 +192,9 @@ namespace West.IO.Devices.XPort
             }
             catch (SocketException e)
             {
+                // A refused connect leaves the timer running, and it would close the next operation's socket
+                _connectTimer.Stop();
+
                 // When the timer calls Socket.Close(), we'll get this same exception - only notify the timeout event in that case
 
                 if (_isConnectTimeout)
@@ -209,6 +214,8 @@ namespace West.IO.Devices.XPort
             }
             catch (Exception ex)
             {
+                _connectTimer.Stop();
+
                 // Notify the error status
                 OnTcpStatusChanged(new TcpStatusChangedEventArgs(TcpStatus.ConnectException, ex));
                 _isBusy = false;
@@ -302,6 +309,8 @@ namespace West.IO.Devices.XPort
                 throw new InvalidOperationException("Read Operation already in progress");
             }
 
+            _isBusy = true;
+
             // Start running the work of reading the configuration data from the given x-port device
             _receiveThread = new Thread(new ParameterizedThreadStart(ConnectAndRead));
             _receiveThread.Start(device);
@@ -353,6 +362,9 @@ namespace West.IO.Devices.XPort
             }
             catch (SocketException e)
             {
+                // A refused connect leaves the timer running, and it would close the next operation's socket
+                _connectTimer.Stop();
+
                 // When the timer calls Socket.Close(), we'll get this same exception - only notify the timeout event in that case
 
                 if (_isConnectTimeout)
@@ -369,6 +381,8 @@ namespace West.IO.Devices.XPort
             }
             catch (Exception ex)
             {
+                _connectTimer.Stop();
+
                 // Notify the error status
                 OnTcpStatusChanged(new TcpStatusChangedEventArgs(TcpStatus.ConnectException, ex));
                 _isBusy = false;
@@ -509,8 +523,8 @@ namespace West.IO.Devices.XPort
             catch (SocketException e)
             {
                 Console.WriteLine(e.ToString());
-                // 10060 is the Winsock timeout code.
-                if (e.ErrorCode == 10060)
+                // The platform's own timeout code differs (10060 on Windows, 110 on Linux).
+                if (e.SocketErrorCode == SocketError.TimedOut)
                 {
                     OnTcpStatusChanged(new TcpStatusChangedEventArgs(TcpStatus.ReceiveTimeout, e));
                 }

@@ -24,7 +24,7 @@ namespace West.IO.Devices.XPort
         /// </summary>
         BeginningReceive,
         /// <summary>
-        /// Raised only for socket error 10060.
+        /// Raised when the receive timed out.
         /// </summary>
         ReceiveTimeout,
         ReceiveComplete,
