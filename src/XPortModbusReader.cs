@@ -157,7 +157,7 @@ namespace West.IO.Devices.XPort
 
                     // READING CONTACT ADDRESS
 
-                    // Contact address is 400:490, or address 400 repeated 7 times (one for each line of the address)
+                    // Contact address is 400:490, seven lines of 13 registers, line i starting at register 400 + 13 * i
                     // Because we will get the full register back each time, which is 16 bits per register, we'll get back 
                     // 26 bytes. Two bytes are not used, so we'll strip them out by reading one register less than 
                     // Web Studio writes for each line in the Modbus Server.
@@ -165,7 +165,7 @@ namespace West.IO.Devices.XPort
                     for (int i = 0; i < 7; i++)
                     {
                         // Read the register into the wordArray
-                        wordArray = modbusTcpMaster.ReadHoldingRegisters((ushort)(400 + i), 13);
+                        wordArray = modbusTcpMaster.ReadHoldingRegisters((ushort)(400 + 13 * i), 13);
 
                         // Swapping each register to big-endian keeps the ASCII characters in
                         // order; trailing NUL padding is removed.
