@@ -192,7 +192,7 @@ namespace West.IO.Devices.XPort
             }
             catch (SocketException e)
             {
-                // A refused connect leaves the timer running, and it would close the next operation's socket
+                // Stopped on failure too, or after a refused connect it would close the next operation's socket
                 _connectTimer.Stop();
 
                 // When the timer calls Socket.Close(), we'll get this same exception - only notify the timeout event in that case
@@ -362,7 +362,7 @@ namespace West.IO.Devices.XPort
             }
             catch (SocketException e)
             {
-                // A refused connect leaves the timer running, and it would close the next operation's socket
+                // Stopped on failure too, or after a refused connect it would close the next operation's socket
                 _connectTimer.Stop();
 
                 // When the timer calls Socket.Close(), we'll get this same exception - only notify the timeout event in that case
