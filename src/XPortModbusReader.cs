@@ -101,6 +101,7 @@ namespace West.IO.Devices.XPort
         {
             // READING SERIAL NUMBER
 
+            Exception toThrow = null;
             try
             {
                 // Create the XPortDevice object to modify from the passed in object
@@ -175,22 +176,22 @@ namespace West.IO.Devices.XPort
                         xPortDevice.ModbusContactAddress[i] = tmpString;
 
                     }
-
-                    // Report the event and it's completion to the parent thread
-                    OnReadModbusParametersComplete(null);
                 }
             }
             catch (Exception e)
             {
                 // The Modbus library apparently doesn't set the default read timeout, and can take up to ~2.5 mins to timeout
-                Exception toThrow = new TimeoutException("Modbus/TCP operation timed out", e);
+                toThrow = new TimeoutException("Modbus/TCP operation timed out", e);
                 // Every failure, including a bad date or a refused connection, is reported as a
                 // TimeoutException with the real cause as the inner exception.
-                OnReadModbusParametersComplete(toThrow);    
             }
 
             // Ensure we don't thow an exception because this is not set to false if connection is timeout
             _isBusy = false;
+
+            // Report the event and it's completion to the parent thread once, after _isBusy is
+            // cleared, so a handler may start the next read
+            OnReadModbusParametersComplete(toThrow);
         }
 
         /// <summary>

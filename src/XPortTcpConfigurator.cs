@@ -194,12 +194,12 @@ namespace West.IO.Devices.XPort
             {
                 // Stopped on failure too, or after a refused connect it would close the next operation's socket
                 _connectTimer.Stop();
+                _tcpSocket?.Close();
 
                 // When the timer calls Socket.Close(), we'll get this same exception - only notify the timeout event in that case
 
                 if (_isConnectTimeout)
                 {
-                    // The socket is not closed on this path, apart from the timer's own Close.
                     OnTcpStatusChanged(new TcpStatusChangedEventArgs(TcpStatus.ConnectTimeout, e));
                 }
                 else
@@ -259,6 +259,7 @@ namespace West.IO.Devices.XPort
             {
                 // Notify the error status
                 OnTcpStatusChanged(new TcpStatusChangedEventArgs(TcpStatus.SendException, ex));
+                _tcpSocket.Close();
                 _isBusy = false;
                 return;
             }
@@ -271,8 +272,9 @@ namespace West.IO.Devices.XPort
                     // Notify the user that we're waiting for a reboot
                     OnTcpStatusChanged(new TcpStatusChangedEventArgs(TcpStatus.WaitingForReboot, null));
 
-                    // Fixed 10 s wait, with no reply read and the socket left open.
+                    // Fixed 10 s wait, with no reply read.
                     System.Threading.Thread.Sleep(10000);
+                    _tcpSocket.Close();
 
                      // Notify the completion of the configuration write in this case - it's easier
                     // to assume that the write went OK if reboot occurs...it doesn't send a response the same way it would otherwise
@@ -364,6 +366,7 @@ namespace West.IO.Devices.XPort
             {
                 // Stopped on failure too, or after a refused connect it would close the next operation's socket
                 _connectTimer.Stop();
+                _tcpSocket?.Close();
 
                 // When the timer calls Socket.Close(), we'll get this same exception - only notify the timeout event in that case
 
@@ -401,6 +404,7 @@ namespace West.IO.Devices.XPort
             {
                 // Notify the error status
                 OnTcpStatusChanged(new TcpStatusChangedEventArgs(TcpStatus.SendException, ex));
+                _tcpSocket.Close();
                 _isBusy = false;
                 return;
             }

@@ -211,10 +211,10 @@ namespace West.IO.Devices.XPort
                     _deviceList.Add(newDevice);
                 }
             }
-            catch (SocketException)
+            catch (SocketException e)
             {
-                // This exception will be called upon closing the socket, and is the standard way to end the asynchronous network scan
-                OnScanComplete(null);
+                // This exception will be called upon closing the socket or the receive timeout, and is the standard way to end the asynchronous network scan; any other socket error is passed on
+                OnScanComplete(e.SocketErrorCode == SocketError.TimedOut || e.SocketErrorCode == SocketError.Interrupted ? null : e);
             }
             catch (ObjectDisposedException)
             {

@@ -29,7 +29,12 @@ XPortTcpConfigurator.TcpStatusChangedEvent += e =>
     Console.WriteLine("  " + e.TcpStatus + (e.Error == null ? "" : ": " + e.Error.Message));
 };
 Exception modbusError = null;
-XPortModbusReader.ReadModbusParametersCompleteEvent += ex => modbusError = ex;
+ManualResetEventSlim modbusDone = new ManualResetEventSlim();
+XPortModbusReader.ReadModbusParametersCompleteEvent += ex =>
+{
+    modbusError = ex;
+    modbusDone.Set();
+};
 
 List<XPortDevice> devices = XPortUdpNetworkScanner.NetworkScan();
 if (devices.Count == 0)
@@ -54,8 +59,9 @@ foreach (XPortDevice device in devices)
     }
 
     Console.WriteLine(device.NetworkIPAddress + ": reading the Modbus parameters");
+    modbusDone.Reset();
     XPortModbusReader.ReadModbusParametersAsync(device);
-    WaitWhile(() => XPortModbusReader.IsBusy);
+    modbusDone.Wait();
     if (modbusError != null)
     {
         Console.WriteLine("  " + modbusError.Message + ": " + modbusError.InnerException?.Message);

@@ -21,18 +21,29 @@ namespace West.IO.Devices.XPort.Tests
         }
 
         /// <summary>
-        /// Starts a read, waits for it to end and returns what the completion events carried.
+        /// Starts a read, and each next one from the completion handler, waits for them to end and
+        /// returns what the completion events carried.
         /// </summary>
-        private static List<Exception> Read(XPortDevice device, Action whileBusy = null)
+        private static List<Exception> Read(XPortDevice device, Action whileBusy = null, int reads = 1)
         {
             List<Exception> completions = new List<Exception>();
-            XPortModbusReader.ReadModbusParametersCompleteEventHandler handler = ex => { lock (completions) completions.Add(ex); };
+            XPortModbusReader.ReadModbusParametersCompleteEventHandler handler = ex =>
+            {
+                lock (completions)
+                {
+                    completions.Add(ex);
+                    if (completions.Count < reads)
+                    {
+                        XPortModbusReader.ReadModbusParametersAsync(device);
+                    }
+                }
+            };
             XPortModbusReader.ReadModbusParametersCompleteEvent += handler;
             try
             {
                 XPortModbusReader.ReadModbusParametersAsync(device);
                 whileBusy?.Invoke();
-                Assert.True(SpinWait.SpinUntil(() => !XPortModbusReader.IsBusy, 20000));
+                Assert.True(SpinWait.SpinUntil(() => completions.Count >= reads && !XPortModbusReader.IsBusy, 20000));
             }
             finally
             {
@@ -53,7 +64,7 @@ namespace West.IO.Devices.XPort.Tests
             }
             XPortDevice device = new XPortDevice { NetworkIPAddress = _standInDevice.Address };
 
-            Assert.Null(Assert.Single(Read(device)));
+            Assert.Equal(new Exception[] { null, null }, Read(device, reads: 2));
 
             Assert.Equal("00120034-005-006", device.ModbusSerialNumber);
             Assert.Equal(new DateTime(2009, 6, 15), device.ModbusDOM);
