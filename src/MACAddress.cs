@@ -37,15 +37,12 @@ namespace West.IO.Devices.XPort
 
         public override string ToString()
         {
-            UInt32 tmpValue = 0;
             String tmpString = string.Empty;
 
             for (int i = 0; i < Bytes.Length; i++)
             {
-                // Converting through a string gives the same number as the byte itself.
-                tmpValue = Convert.ToUInt32(Bytes[i].ToString());
                 // Uppercase hex separated by colons, e.g. "00:20:4A:12:34:56".
-                tmpString += String.Format("{0:X2}", tmpValue);
+                tmpString += String.Format("{0:X2}", Bytes[i]);
 
                 if (i == Bytes.Length - 1)
                 {
