@@ -183,14 +183,14 @@ namespace West.IO.Devices.XPort
                     case DataBits.Seven:
                         {
                             // Set bit via mask
-                            db = 0x8;
+                            db = (byte)DataBits.Seven;
                             break;
                         }
 
                     case DataBits.Eight:
                         {
                             // Set bit via mask
-                            db = 0xC;
+                            db = (byte)DataBits.Eight;
                             break;
                         }
 
@@ -208,7 +208,7 @@ namespace West.IO.Devices.XPort
                 currentValue &= (byte)~mask;
 
                 // Mask with the preserved and new bits
-                currentValue |= (byte)db;
+                currentValue |= db;
 
                 // Set the masked data in the configuration array
                 _configData[16] = currentValue;
@@ -270,14 +270,14 @@ namespace West.IO.Devices.XPort
                     case StopBits.One:
                         {
                             // Set bit via mask
-                            sb = 0x40;
+                            sb = (byte)StopBits.One;
                             break;
                         }
 
                     case StopBits.Two:
                         {
                             // Set bit via mask
-                            sb = 0xC0;
+                            sb = (byte)StopBits.Two;
                             break;
                         }
 
@@ -295,7 +295,7 @@ namespace West.IO.Devices.XPort
                 currentValue &= (byte)~mask;
 
                 // Mask with the preserved and new bits
-                currentValue |= (byte)sb;
+                currentValue |= sb;
 
                 // Set the masked data in the configuration array
                 _configData[16] = currentValue;
@@ -361,21 +361,21 @@ namespace West.IO.Devices.XPort
                     case Parity.None:
                         {
                             // Set bit via mask
-                            par = 0x0;
+                            par = (byte)Parity.None;
                             break;
                         }
 
                     case Parity.Odd:
                         {
                             // Set bit via mask
-                            par = 0x10;
+                            par = (byte)Parity.Odd;
                             break;
                         }
 
                     case Parity.Even:
                         {
                             // Set bit via mask
-                            par = 0x30;
+                            par = (byte)Parity.Even;
                             break;
                         }
 
@@ -393,7 +393,7 @@ namespace West.IO.Devices.XPort
                 currentValue &= (byte)~mask;
 
                 // Mask with the preserved and new bits
-                currentValue |= (byte)par;
+                currentValue |= par;
 
                 // Set the masked data in the configuration array
                 _configData[16] = currentValue;
