@@ -80,7 +80,7 @@ namespace West.IO.Devices.XPort.Tests
             Assert.IsType<SocketException>(refused.InnerException);
 
             // A device that accepts and says nothing keeps the read running until it hangs up.
-            TcpListener silent = new TcpListener(IPAddress.Parse("127.0.0.12"), 502);
+            TcpListener silent = new TcpListener(IPAddress.Parse("127.0.0.12"), StandInDevice.ModbusPort);
             silent.Start();
             try
             {

@@ -115,7 +115,7 @@ namespace West.IO.Devices.XPort.Tests
         [Fact]
         public void SilentDeviceTimesOutAndASecondCallIsRefused()
         {
-            TcpListener silent = new TcpListener(IPAddress.Parse("127.0.0.10"), 30718);
+            TcpListener silent = new TcpListener(IPAddress.Parse("127.0.0.10"), StandInDevice.Port);
             silent.Start();
             try
             {
@@ -140,7 +140,7 @@ namespace West.IO.Devices.XPort.Tests
 
             // A listener whose backlog is full drops further connects, which then hang. Filling it
             // takes at least 200 ms, so a timer the refused connect left running fires early below.
-            IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse("127.0.0.11"), 30718);
+            IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse("127.0.0.11"), StandInDevice.Port);
             List<Socket> sockets = new List<Socket> { new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) };
             sockets[0].Bind(endPoint);
             sockets[0].Listen(0);
