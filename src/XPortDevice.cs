@@ -25,7 +25,7 @@ namespace West.IO.Devices.XPort
         /// </summary>
         private string[] _modbusContactAddress = new string[7];
 
-        #region SDD: Device Name
+        #region Device Name
         /// <summary>
         /// Human-readable device name
         /// </summary>
@@ -36,7 +36,7 @@ namespace West.IO.Devices.XPort
         }
         #endregion
 
-        #region SDD: Device IP Address
+        #region Device IP Address
         /// <summary>
         /// The IP Address of this device as retrieved from the last Network Scan response
         /// </summary>
@@ -47,7 +47,7 @@ namespace West.IO.Devices.XPort
         }
         #endregion
 
-        #region SDD: Device MAC Address
+        #region Device MAC Address
         /// <summary>
         /// Reference to the MACAddress object containing the MAC address bytes
         /// </summary>
@@ -58,7 +58,7 @@ namespace West.IO.Devices.XPort
         }
         #endregion
 
-        #region SDD: Configuration Data
+        #region Configuration Data
         /// <summary>
         /// Byte array holding the configuration data to program the x-Port device.  Reading/Writing is handled
         /// by the XPortTcpConfigurator class.  The data must not exceed 120bytes.
@@ -87,7 +87,7 @@ namespace West.IO.Devices.XPort
         }
         #endregion
 
-        #region SDD: IP Address
+        #region IP Address
         /// <summary>
         /// Obtains or specifies the IP address programmed on the device via getting/setting portion of the configuration data
         /// IP Address corresponds to byte 1-4
@@ -113,7 +113,7 @@ namespace West.IO.Devices.XPort
         }
         #endregion
 
-        #region SDD: Baud Rate
+        #region Baud Rate
         /// <summary>
         /// Obtains or specifies the BaudRate programmed on the device.
         /// The value corresponds to byte 9 of the get/set configuration
@@ -127,7 +127,7 @@ namespace West.IO.Devices.XPort
         }
         #endregion
 
-        #region SDD: Data Bits
+        #region Data Bits
         /// <summary>
         /// Obtains or specifies the DataBits programmed on the device.
         /// The Value corresponds to bits 3:2 or Byte 8 of the get/set configuration
@@ -216,7 +216,7 @@ namespace West.IO.Devices.XPort
         }
         #endregion
 
-        #region SDD: Stop Bits
+        #region Stop Bits
         /// <summary>
         /// Obtains or specifies the StopBits programmed on the device.
         /// The value corresponds to bits 7:6 OR Byte 8 of the get/set configuration.
@@ -303,7 +303,7 @@ namespace West.IO.Devices.XPort
         }
         #endregion
 
-        #region SDD: Parity
+        #region Parity
         /// <summary>
         /// Obtains or specifies the Parity programmed on the device.
         /// The value corresponds to bits 5:4 OR Byte 8 of the get/set configuration. 
