@@ -458,12 +458,9 @@ namespace West.IO.Devices.XPort
         /// Reads the configuration data from the given x-Port device and saves it into the XPortDevice object provided.
         /// This method is run asynchronously by the ConnectAndReadAsync method.
         /// </summary>
-        /// <param name="parameter">XPortDevice class containing the IP Address of the device to read from, and to store the result into</param>
-        private static void ReceiveTcpData(object parameter)
+        /// <param name="deviceToSaveTo">XPortDevice class containing the IP Address of the device to read from, and to store the result into</param>
+        private static void ReceiveTcpData(XPortDevice deviceToSaveTo)
         {
-            // Cast the passed object back to an XPortDevice
-            XPortDevice deviceToSaveTo = (XPortDevice)parameter;
-
             // Create a buffer for device response - so large due to x-Port2 bug
             Byte[] receiveBuffer = new Byte[1024];
 
