@@ -170,10 +170,8 @@ namespace West.IO.Devices.XPort
 
                         // Swapping each register to big-endian keeps the ASCII characters in
                         // order; trailing NUL padding is removed.
-                        String tmpString = Encoding.ASCII.GetString(WordArrayToByteArray(wordArray, true)).Trim('\0');
-
-                        // The contact address line should now be decoded, and so write it to the appropiate value in the array
-                        xPortDevice.ModbusContactAddress[i] = tmpString;
+                        // The decoded contact address line is written to the appropiate value in the array
+                        xPortDevice.ModbusContactAddress[i] = Encoding.ASCII.GetString(WordArrayToByteArray(wordArray, true)).Trim('\0');
 
                     }
                 }
