@@ -452,7 +452,7 @@ namespace West.IO.Devices.XPort
             XPortDevice d = obj as XPortDevice;
 
             // Checkes to confirm both objects in fact are XPortDevice objects
-            if ((Object)d == null || GetType() != obj.GetType())
+            if (d == null || GetType() != obj.GetType())
             {
                 return false;
             }
