@@ -273,7 +273,7 @@ namespace West.IO.Devices.XPort
                     OnTcpStatusChanged(new TcpStatusChangedEventArgs(TcpStatus.WaitingForReboot, null));
 
                     // Fixed 10 s wait, with no reply read.
-                    System.Threading.Thread.Sleep(10000);
+                    Thread.Sleep(10000);
                     _tcpSocket.Close();
 
                      // Notify the completion of the configuration write in this case - it's easier
