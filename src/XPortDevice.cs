@@ -543,7 +543,7 @@ namespace West.IO.Devices.XPort
         }
         #endregion
 
-        #region GeneralHelper Methods
+        #region Helper Methods
         /// <summary>
         /// Helper function that will return a string representing the encoded contents of the
         /// byte parameter in binary format.  This will be used to show the set options of the
